@@ -200,7 +200,7 @@ namespace ScanBridge
 
         /// <summary>
         /// Rounds up to the next supported step, e.g. 120 gives Dpi150 and 75 gives Dpi50; values
-        /// above 1200 keep the Dpi50 starting value.
+        /// above 800 give Dpi1200.
         /// </summary>
         public void SetDPI( int AValue ) {
             ScanDpi dpi = ScanDpi.Dpi50;
@@ -229,7 +229,7 @@ namespace ScanBridge
             else if (AValue <= 800) {
                 dpi = ScanDpi.Dpi800;
             }
-            else if (AValue <= 1200) {
+            else {
                 dpi = ScanDpi.Dpi1200;
             }
 
